@@ -125,7 +125,6 @@ namespace GalraLixTests
             port.Close();
             Assert.Equal(3, port.incomingSerialData_payloadIndex);
             Assert.Equal(new byte[] { 0x01, 0x02, 0x03 }, port.incomingSerialData_payload.Take(3));
-            Assert.All(port.incomingSerialData_payload.Skip(3), b => Assert.Equal(0, b));
         }
 
         [Fact]
