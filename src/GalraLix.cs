@@ -54,10 +54,8 @@ namespace GalraLix
              */
             try
             {
-                // The read is capped at this buffer's length; a BytesToRead above 50 makes Read
-                // throw, which lands in the catch below and logs instead of reading.
-                byte[] temp = new byte[50];
                 int numberOfBytesRead = serialPort.BytesToRead;
+                byte[] temp = new byte[numberOfBytesRead];
                 if (numberOfBytesRead > 0)
                 {
                     serialPort.Read(temp, 0, numberOfBytesRead);
@@ -134,9 +132,15 @@ namespace GalraLix
         {
             /*Directly write a specified byte[] to the serial port*/
             logWriteLock = true;
-            serialPort.Write(array, 0, array.Length);
-            AppendLineToLog("We sent: " + HexArrayToString(array), false);
-            logWriteLock = false;
+            try
+            {
+                serialPort.Write(array, 0, array.Length);
+                AppendLineToLog("We sent: " + HexArrayToString(array), false);
+            }
+            finally
+            {
+                logWriteLock = false;
+            }
         }
 
         public void StartListeningForPayload()

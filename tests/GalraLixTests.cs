@@ -95,6 +95,12 @@ namespace GalraLixTests
             port.StartUART();
             port.WriteArrayToSerialPort(new byte[] { 0x01, 0x0A, 0xFF });
             Assert.Contains("We sent: 0x1, 0xA, 0xFF", Log());
+            /* After a write that fails, what the device sends is still logged. */
+            port.Close();
+            Assert.Throws<InvalidOperationException>(() => port.WriteArrayToSerialPort(new byte[] { 0x02 }));
+            port.StartUART();
+            File.WriteAllBytes(portName, new byte[] { 0x03 });
+            WaitFor(() => Received().Contains("0x3"));
             port.Close();
         }
 
@@ -109,6 +115,14 @@ namespace GalraLixTests
             Assert.Equal(new[] { "0x1", "0xA", "0xFF" }, Received());
             string[] log = Log();
             Assert.True(Array.IndexOf(log, "We sent: 0x1, 0xA, 0xFF") < Array.FindIndex(log, l => l.StartsWith("We received: ")));
+
+            /* More than fifty bytes waiting at once. */
+            byte[] many = Enumerable.Range(1, 60).Select(i => (byte)i).ToArray();
+            port.StartUART();
+            port.WriteArrayToSerialPort(many);
+            WaitFor(() => Received().Length == 63);
+            port.Close();
+            Assert.Equal(many.Select(b => "0x" + b.ToString("X")), Received().Skip(3));
         }
 
         [Fact]
