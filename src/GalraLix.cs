@@ -55,25 +55,23 @@ namespace GalraLix
             try
             {
                 int numberOfBytesRead = serialPort.BytesToRead;
-                byte[] temp = new byte[numberOfBytesRead];
+                byte[] receivedBytes = new byte[numberOfBytesRead];
                 if (numberOfBytesRead > 0)
                 {
-                    serialPort.Read(temp, 0, numberOfBytesRead);
-                    byte[] newByteArray = new byte[numberOfBytesRead];
-                    Array.Copy(temp, 0, newByteArray, 0, numberOfBytesRead);
+                    serialPort.Read(receivedBytes, 0, numberOfBytesRead);
                     // Waits while WriteArrayToSerialPort holds the flag, so a reply is logged
                     // after the matching "We sent" line.
                     while (logWriteLock)
                     {
                         Thread.Sleep(1);
                     }
-                    AppendLineToLog("We received: " + HexArrayToString(newByteArray), false);
+                    AppendLineToLog("We received: " + HexArrayToString(receivedBytes), false);
                     if (recordSerialInputToPayload)
                     {
                         // Copies into the payload at the running index; once the total passes its
                         // 20 bytes, Array.Copy throws and the bytes are only reported through the
                         // catch.
-                        Array.Copy(temp, 0, incomingSerialData_payload, incomingSerialData_payloadIndex, numberOfBytesRead);
+                        Array.Copy(receivedBytes, 0, incomingSerialData_payload, incomingSerialData_payloadIndex, numberOfBytesRead);
                         incomingSerialData_payloadIndex += numberOfBytesRead;
                     }
                 }
