@@ -186,7 +186,7 @@ namespace GalraLix
         private Func<byte[], string> HexArrayToString = (byte[] hexArray) => {
             // Bytes are written in uppercase hex with no padding, e.g. {0x0A, 0xFF} becomes "0xA,
             // 0xFF"; an empty array still yields "0x".
-            return "0x" + String.Join(", 0x", hexArray.Select(s => s.ToString("X")).ToArray());
+            return "0x" + String.Join(", 0x", hexArray.Select(s => s.ToString("X")));
         };
     }
 }
